@@ -122,6 +122,9 @@ namespace flash_download_tool
                 jobQueue.Enqueue(JobType.JobOpenAtPort);
                 jobQueue.Enqueue(JobType.JobAte);
                 jobQueue.Enqueue(JobType.JobAti);
+                // GPIO SAR backup; both jobs do nothing without -gpiosar.
+                jobQueue.Enqueue(JobType.JobAtEntercnd);
+                jobQueue.Enqueue(JobType.JobAtGpioTrue);
                 jobQueue.Enqueue(JobType.JobAtBootHold);
                 jobQueue.Enqueue(JobType.JobCloseAtPort);
             }
@@ -132,6 +135,9 @@ namespace flash_download_tool
             jobQueue.Enqueue(JobType.JobOpenAtPort);
             jobQueue.Enqueue(JobType.JobAte);
             jobQueue.Enqueue(JobType.JobAti);
+            // GPIO SAR restore of the setting read before flashing.
+            jobQueue.Enqueue(JobType.JobAtEntercnd);
+            jobQueue.Enqueue(JobType.JobAtGpioFalse);
             jobQueue.Enqueue(JobType.JobCloseAtPort);
         }
 

@@ -147,6 +147,13 @@ namespace flash_download_tool
                         InputArg.firmware_file_List.Add(args[i + j]);
                     }
 
+                    // -f as the last argument takes no file
+                    if (InputArg.firmware_file_List.Count == 0)
+                    {
+                        Utility.log(ConsOut.ALWAYS, "Firmware filename fail");
+                        return (int)ExitCode.ERR_ARG;
+                    }
+
                     Utility.log(ConsOut.DEBUG, "Input files");
                     // Existence is checked only after all names are collected, so the first
                     // missing file stops parsing.
