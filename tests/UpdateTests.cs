@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace flash_download_tool.Tests
@@ -23,6 +26,28 @@ namespace flash_download_tool.Tests
                 Assert.Contains("Elapsed Time:", run.Output);
                 Assert.DoesNotContain("Press Enter to continue", run.Output);
                 Assert.Equal("image of modem.img", File.ReadAllText(folder.path("flash", "modem")));
+            }
+        }
+
+        [Fact]
+        public async Task MbimPortOpensTheInterfaceOfItsLastCheckAndClosesTwice()
+        {
+            using (var folder = new TestFolder())
+            using (new Module(folder))
+            {
+                // The stand-ins compiled into the program read this process's stub folder.
+                Environment.SetEnvironmentVariable("STUB_DIR", folder.Path);
+                var port = new PortMbim();
+                port.init();
+                Assert.Equal(0, port.check());
+                // The module comes back under a new interface ID.
+                string interfaceFile = Directory.GetFiles(folder.path("mbn")).Single();
+                File.Move(interfaceFile, folder.path("mbn", "{" + Guid.NewGuid().ToString().ToUpper() + "}"));
+                Assert.Equal(0, port.check());
+
+                Assert.Equal(0, await port.open());
+                Assert.Equal(0, await port.close());
+                Assert.Equal(0, await port.close());
             }
         }
 

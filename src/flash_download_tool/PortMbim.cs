@@ -52,10 +52,13 @@ namespace flash_download_tool
         }
 
         /// <summary>
-        /// A scan with scanDownloadableDevice true appends matching interface IDs to
-        /// mbnInterfaceIDList on every call. open() relies on that list.
+        /// A scan with scanDownloadableDevice true fills mbnInterfaceIDList with the matching
+        /// interface IDs of this call. open() relies on that list.
         /// </summary>
         public int check() {
+            // Cleared first so an ID from an earlier scan is not opened after the device
+            // re-enumerates.
+            mbnInterfaceIDList.Clear();
             if (getMbimDeviceCount(true) == 0)
             {
                 return (int)ExitCode.ERR_MBIM_DEV;
@@ -97,9 +100,10 @@ namespace flash_download_tool
                     try
                     {
                         Utility.log(ConsOut.DEBUG, "MBIM call OpenCommandSession()");
-                        // The flag is cleared before the request so only this request's callback
-                        // can set it.
+                        // The flag and the event are cleared before the request so a late
+                        // callback of a timed-out request cannot complete this one.
                         isMbimErrorStatus = false;
+                        autoReset.Reset();
                         m_MbnDeviceService.OpenCommandSession(out reqID);
                         Utility.log(ConsOut.DEBUG, String.Format("OpenCommandSession(), reqId = {0}", reqID));
                     }
@@ -150,6 +154,7 @@ namespace flash_download_tool
                 {
                     Utility.log(ConsOut.DEBUG, "MBIM call QueryCommand()");
                     isMbimErrorStatus = false;
+                    autoReset.Reset();
                     // The output is cleared first, so a timed-out or failed query returns null
                     // instead of an earlier reply.
                     executeOutput = null;
@@ -314,7 +319,11 @@ namespace flash_download_tool
         private void clear() {
             m_MbnInterfaceManager = null;
             m_MbnDeviceServicesManager = null;
-            m_DeviceServicesEventsSink.Dispose();
+            // No sink exists before open() or after an earlier close().
+            if (m_DeviceServicesEventsSink != null)
+            {
+                m_DeviceServicesEventsSink.Dispose();
+            }
             m_DeviceServicesEventsSink = null;
             m_OnOpenCommandSessionCompleteEventDelegate = null;
             m_OnCloseCommandSessionCompleteEventDelegate = null;

@@ -74,21 +74,21 @@ namespace flash_download_tool
             {
                 return 0;
             }
-            // If check was not run or failed, the name is empty and Open throws, which lands in
-            // the general catch below.
-            lSerialPort = new SerialPort(lSerialPortName);
-
-            // set port settings
-            lSerialPort.BaudRate = 9600;//The most important setting: Baud rate = 9600, this is according to SWIdl
-            lSerialPort.Parity = Parity.None;
-            lSerialPort.StopBits = StopBits.One;
-            lSerialPort.DataBits = 8;
-            lSerialPort.Handshake = Handshake.None;
-            lSerialPort.RtsEnable = true;//due to not sure
-            lSerialPort.DtrEnable = true;//due to not sure
-
             try
             {
+                // If check was not run or failed, the name is empty and the constructor or Open
+                // throws, which lands in the general catch below.
+                lSerialPort = new SerialPort(lSerialPortName);
+
+                // set port settings
+                lSerialPort.BaudRate = 9600;//The most important setting: Baud rate = 9600, this is according to SWIdl
+                lSerialPort.Parity = Parity.None;
+                lSerialPort.StopBits = StopBits.One;
+                lSerialPort.DataBits = 8;
+                lSerialPort.Handshake = Handshake.None;
+                lSerialPort.RtsEnable = true;//due to not sure
+                lSerialPort.DtrEnable = true;//due to not sure
+
                 // Buffers are discarded right after opening so stale bytes cannot be read as the
                 // reply to the first command.
                 lSerialPort.Open();
