@@ -34,8 +34,8 @@ namespace flash_download_tool
                 IJobStrategy job = createJob(jobType);
                 if (job == null)
                 {
-                    Utility.log(ConsOut.ALWAYS, String.Format("\nError {0} : createJob() error, jobType = {1}", 201, jobType));
-                    return 201;
+                    Utility.log(ConsOut.ALWAYS, String.Format("\nError {0} : createJob() error, jobType = {1}", RET.INTERNAL_CREATE_JOB_FAIL, jobType));
+                    return RET.INTERNAL_CREATE_JOB_FAIL;
                 }
                 // Jobs run strictly one after another; later jobs rely on the port and context
                 // left by earlier ones.
@@ -87,8 +87,8 @@ namespace flash_download_tool
                 IJobStrategy job = createJob(jobType);
                 if (job == null)
                 {
-                    Utility.log(ConsOut.ALWAYS, String.Format("\nError {0} : createJob() error, jobType = {1}", 201, jobType));
-                    return 201;
+                    Utility.log(ConsOut.ALWAYS, String.Format("\nError {0} : createJob() error, jobType = {1}", RET.INTERNAL_CREATE_JOB_FAIL, jobType));
+                    return RET.INTERNAL_CREATE_JOB_FAIL;
                 }
                 int jobRet = await job.executeAsync(fdtContext);
                 Utility.log(ConsOut.DEBUG, String.Format("{0}.executeAsync(), result = {1}", job.getName(), jobRet));

@@ -71,9 +71,9 @@ namespace flash_download_tool
                     Utility.log(ConsOut.DEBUG, "modelName = " + modelName);
                     if ((modelName != "EM8690") && (modelName != "EM8695"))
                     {
-                        Utility.log(ConsOut.ALWAYS, String.Format("\nError {0} : Unsupported device model {1}", 8, modelName));
+                        Utility.log(ConsOut.ALWAYS, String.Format("\nError {0} : Unsupported device model {1}", RET.UNSUPPORTED_DEVICE_MODEL, modelName));
                         // Code 8 is passed through executeAtCmd unchanged and ends the run.
-                        return 8;
+                        return RET.UNSUPPORTED_DEVICE_MODEL;
                     }
                 }
                 else if (line.StartsWith("Revision"))
@@ -162,7 +162,7 @@ namespace flash_download_tool
                     {
                         case (0): // OEM PRI is default or 0
                         case (1): // OEM PRI not default
-                            return 103; // wait for retry
+                            return RET.INTERNAL_CHECK_OUTPUT_NOT_READY; // wait for retry
                         case (2): // OEM PRI switch in progress
                             return 0;
                         case (3): // reserved
@@ -171,20 +171,20 @@ namespace flash_download_tool
                             Utility.log(ConsOut.ALWAYS, 
                                 String.Format("{0}.parseAtResponse(), response = {1}",
                                     getName(), lFdtContext!.getoempriInfoResult));
-                            return 102;                            
+                            return RET.INTERNAL_CHECK_OUTPUT_ERROR;                            
                     }
                 }
                 catch (Exception ex)
                 {
                     Utility.log(ConsOut.ALWAYS, 
                         getName() + ".parseAtResponse(), parse result exception = " + ex.Message);
-                    return 102;
+                    return RET.INTERNAL_CHECK_OUTPUT_ERROR;
                 }
             }
             else
             {
                 Utility.log(ConsOut.ALWAYS, getName() + ".parseAtResponse(), not at!getoempriinfo");
-                return 102;
+                return RET.INTERNAL_CHECK_OUTPUT_ERROR;
             }
         }
     }
@@ -223,7 +223,7 @@ namespace flash_download_tool
                 // apart.
                 if (output[i].IndexOf(target) >= 0)
                 {
-                    return 103; // wait for retry
+                    return RET.INTERNAL_CHECK_OUTPUT_NOT_READY; // wait for retry
                 }
             }
             return 0;
@@ -351,7 +351,7 @@ namespace flash_download_tool
 
                 if (execRet != 0)
                 {
-                    if (execRet == 35)
+                    if (execRet == RET.MIBM_EXECUTE_STATUS_ERROR)
                     {
                         // On process timeout the module is busy, retry.
                         if (currentCount < retryCount)
@@ -384,7 +384,7 @@ namespace flash_download_tool
                             {
                                 case 0:
                                     break;
-                                case 103: // wait for retry
+                                case RET.INTERNAL_CHECK_OUTPUT_NOT_READY: // wait for retry
                                     {
                                         if (currentCount < retryCount)
                                         {
@@ -394,14 +394,14 @@ namespace flash_download_tool
                                         // the last attempt ends with error 40.
                                         continue;
                                     }
-                                case 8:
+                                case RET.UNSUPPORTED_DEVICE_MODEL:
                                     return checkOutputRet;
-                                case 102: // common error code
-                                    Utility.log(ConsOut.ALWAYS, String.Format("\nError {0} : checkOutput error", 40));
-                                    return 40;
+                                case RET.INTERNAL_CHECK_OUTPUT_ERROR: // common error code
+                                    Utility.log(ConsOut.ALWAYS, String.Format("\nError {0} : checkOutput error", RET.AT_COMMAND_EXECUTE_FAIL));
+                                    return RET.AT_COMMAND_EXECUTE_FAIL;
                                 default:
-                                    Utility.log(ConsOut.ALWAYS, String.Format("\nError {0} : Unknown checkOutput ret = {1}", 40, checkOutputRet));
-                                    return 40;
+                                    Utility.log(ConsOut.ALWAYS, String.Format("\nError {0} : Unknown checkOutput ret = {1}", RET.AT_COMMAND_EXECUTE_FAIL, checkOutputRet));
+                                    return RET.AT_COMMAND_EXECUTE_FAIL;
                             }
                         }
                         passAllCheck = true;
@@ -413,8 +413,8 @@ namespace flash_download_tool
                 return 0;
             }
 
-            Utility.log(ConsOut.ALWAYS, String.Format("\nError {0} : Execute At command fail", 40));
-            return 40;
+            Utility.log(ConsOut.ALWAYS, String.Format("\nError {0} : Execute At command fail", RET.AT_COMMAND_EXECUTE_FAIL));
+            return RET.AT_COMMAND_EXECUTE_FAIL;
         }
 
         public virtual string getName()
