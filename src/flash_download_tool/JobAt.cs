@@ -14,7 +14,7 @@ namespace flash_download_tool
         {
             Utility.log(ConsOut.DEBUG, getName() + ".executeAsync()");
 
-            return await executeAtCmd("at!boothold");
+            return await executeAtCmd(AtCmd.AT_BOOTHOLD);
         }
     }
 
@@ -29,7 +29,7 @@ namespace flash_download_tool
         {
             Utility.log(ConsOut.DEBUG, getName() + ".executeAsync()");
 
-            return await executeAtCmd("ate");
+            return await executeAtCmd(AtCmd.ATE);
         }
     }
 
@@ -49,7 +49,7 @@ namespace flash_download_tool
             lFdtContext = fdtContext;
             // The context is kept in a field because the output callback has only the output
             // lines.
-            return await executeAtCmd("ati", checkAtiOutput);
+            return await executeAtCmd(AtCmd.ATI, checkAtiOutput);
         }
 
         private int checkAtiOutput(string[] output)
@@ -109,7 +109,7 @@ namespace flash_download_tool
             Utility.log(ConsOut.ALWAYS, "\n\nWaiting for module initalization");
             Utility.logNoLine(ConsOut.ALWAYS, "Module Rebooting......................");
 
-            return await executeAtCmd("at!reset");
+            return await executeAtCmd(AtCmd.AT_RESET);
         }
     }
 
@@ -138,7 +138,7 @@ namespace flash_download_tool
             }
 
             // Up to 20 tries, 5 s apart, while the module reports 0 or 1.
-            return await executeAtCmd("at!getoempriinfo=1", parseAtResponse, RETRY_COUNT, RETRY_TIME);
+            return await executeAtCmd(AtCmd.AT_GETOEMPRIINFO, parseAtResponse, RETRY_COUNT, RETRY_TIME);
         }
 
         private int parseAtResponse(string[] output)
@@ -209,7 +209,7 @@ namespace flash_download_tool
                 return 0;
             }
 
-            return await executeAtCmd("at!priid?", parseAtResponse, RETRY_COUNT, RETRY_TIME);
+            return await executeAtCmd(AtCmd.AT_PRIID, parseAtResponse, RETRY_COUNT, RETRY_TIME);
         }
 
         private int parseAtResponse(string[] output)
@@ -258,13 +258,13 @@ namespace flash_download_tool
             {
                 // Backup reads the current setting; restore writes it back. Both do nothing unless
                 // the backup option is set.
-                return (InputArg.backup_gpiosar) ? await executeAtCmd("at!custom?", parseAtResponse) : 0;
+                return (InputArg.backup_gpiosar) ? await executeAtCmd(AtCmd.AT_CUSTOM, parseAtResponse) : 0;
             }
             else
             {
                 if (InputArg.backup_gpiosar)
                 {
-                    String cmdStr = String.Format("{0}{1}", "at!custom=\"GPIOSARENABLE\",", isGpioSarEnable);
+                    String cmdStr = String.Format("{0}{1}", AtCmd.AT_CUSTOM_GPIOSARENABLE, isGpioSarEnable);
                     return await executeAtCmd(cmdStr);
                 }
                 else
@@ -310,7 +310,7 @@ namespace flash_download_tool
 
             if (InputArg.backup_gpiosar)
             {
-                return await executeAtCmd("at!entercnd=\"A710\"");
+                return await executeAtCmd(AtCmd.AT_ENTERCND);
             }
             else
             {
@@ -424,7 +424,7 @@ namespace flash_download_tool
 
         public virtual async Task<int> executeAsync(FdtContext fdtContext)
         {
-            return await executeAtCmd("ati");
+            return await executeAtCmd(AtCmd.ATI);
         }
 
         private bool checkOutputOK(string[] output)
