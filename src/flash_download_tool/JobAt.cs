@@ -351,7 +351,7 @@ namespace flash_download_tool
 
                 if (execRet != 0)
                 {
-                    if (execRet == RET.MIBM_EXECUTE_STATUS_ERROR)
+                    if (execRet == RET.MBIM_EXECUTE_STATUS_ERROR)
                     {
                         // On process timeout the module is busy, retry.
                         if (currentCount < retryCount)

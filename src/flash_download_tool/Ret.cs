@@ -41,12 +41,12 @@ namespace flash_download_tool
         public const int ARGUMENT_HELP = 31;
         public const int FILE_NOT_EXIST = 32;
         /// <summary>
-        /// The MIBM names are used as they stand; they cover the device-service session steps.
+        /// The MBIM codes cover the device-service session steps.
         /// </summary>
-        public const int MIBM_OPEN_FAIL = 33;
-        public const int MIBM_EXECUTE_FAIL = 34;
-        public const int MIBM_EXECUTE_STATUS_ERROR = 35;
-        public const int MIBM_CLOSE_FAIL = 36;
+        public const int MBIM_OPEN_FAIL = 33;
+        public const int MBIM_EXECUTE_FAIL = 34;
+        public const int MBIM_EXECUTE_STATUS_ERROR = 35;
+        public const int MBIM_CLOSE_FAIL = 36;
         public const int SERIAL_OPEN_FAIL = 37;
         public const int SERIAL_EXECUTE_FAIL = 38;
         public const int SERIAL_CLOSE_FAIL = 39;
