@@ -17,7 +17,7 @@ namespace flash_download_tool
         /// </summary>
         const int MBIM_RESPONSE_TIMEOUT = 15 * 1000;  // ms
         const string MBIM_SERVICE_ID = "{6427015F-579D-48F5-8C54-F43E23248078}";
-        const uint MBIM_REQUEST_ID = 1;
+        const uint MBIM_COMMAND_ID = 1;
 
         List<string> mbnInterfaceIDList = new List<string>();
 
@@ -71,7 +71,7 @@ namespace flash_download_tool
 
             // The event sink must exist before OpenCommandSession, or the completion callback
             // would never signal autoReset.
-            initializePart2();
+            initDeviceServices();
 
             uint reqID;
             // Only the first interface that opens is used; the loop breaks after it. An error on
@@ -158,7 +158,7 @@ namespace flash_download_tool
                     // The output is cleared first, so a timed-out or failed query returns null
                     // instead of an earlier reply.
                     executeOutput = null;
-                    m_MbnDeviceService.QueryCommand(MBIM_REQUEST_ID, bAtCommand, out requestId);
+                    m_MbnDeviceService.QueryCommand(MBIM_COMMAND_ID, bAtCommand, out requestId);
                 }
                 catch (Exception ex)
                 {
@@ -251,11 +251,11 @@ namespace flash_download_tool
             if (interfaceList != null && interfaceList.Length > 0)
             {
                 Utility.log(ConsOut.DEBUG, String.Format("[getMbimDeviceCount] interface count = {0}", interfaceList.Length));
-                foreach (MbnApi.IMbnInterface m_MbnInterface in interfaceList)
+                foreach (MbnApi.IMbnInterface mbnInterface in interfaceList)
                 {
                     // Off, failure and not-activated interfaces are skipped. Every other state is
                     // accepted.
-                    MbnApi.MBN_READY_STATE eState = m_MbnInterface.GetReadyState();  // check READY_STATE is NOT_ACTIVATED 
+                    MbnApi.MBN_READY_STATE eState = mbnInterface.GetReadyState();  // check READY_STATE is NOT_ACTIVATED 
                     Utility.log(ConsOut.DEBUG, "[getMbimDeviceCount] GetReadyState() = " + eState.ToString());
                     switch (eState)
                     {
@@ -268,7 +268,7 @@ namespace flash_download_tool
                             break;
                     }
 
-                    string model = m_MbnInterface.GetInterfaceCapability().model;
+                    string model = mbnInterface.GetInterfaceCapability().model;
                     if (!String.IsNullOrEmpty(model))
                     {
                         Utility.log(ConsOut.DEBUG, "[getMbimDeviceCount] model = " + model);
@@ -278,7 +278,7 @@ namespace flash_download_tool
                         {
                             if (scanDownloadableDevice)
                             {
-                                mbnInterfaceIDList.Add(m_MbnInterface.InterfaceID);
+                                mbnInterfaceIDList.Add(mbnInterface.InterfaceID);
                             }
 
                             iDeviceCount++;
@@ -298,7 +298,7 @@ namespace flash_download_tool
             return 0;
         }
 
-        private void initializePart2()
+        private void initDeviceServices()
         {
             if (m_MbnDeviceServicesManager == null)
             {
