@@ -102,7 +102,7 @@ namespace flash_download_tool
             fdtContext.userTempFolder = Path.GetTempPath();
 
             // init log
-            Global.userTempLog = Path.Combine(Path.GetTempPath(), "fdtw_" + (DateTime.Now).ToString("yyyyMMdd_HHmm") + ".log");
+            Global.userTempLog = Path.Combine(Path.GetTempPath(), "fdtw_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".log");
 
             // Show current version
             Version? v = Assembly.GetExecutingAssembly().GetName().Version;

@@ -66,8 +66,7 @@ namespace flash_download_tool
                     }
                     // Split with no arguments breaks on whitespace, so "Model: EM8690" gives
                     // "EM8690" at index 1; a line with no space makes index 1 throw.
-                    var list = line.Split();
-                    var modelName = list[1];
+                    var modelName = line.Split()[1];
                     Utility.log(ConsOut.DEBUG, "modelName = " + modelName);
                     if ((modelName != "EM8690") && (modelName != "EM8695"))
                     {
@@ -264,8 +263,7 @@ namespace flash_download_tool
             {
                 if (InputArg.backup_gpiosar)
                 {
-                    String cmdStr = String.Format("{0}{1}", AtCmd.AT_CUSTOM_GPIOSARENABLE, isGpioSarEnable);
-                    return await executeAtCmd(cmdStr);
+                    return await executeAtCmd(String.Format("{0}{1}", AtCmd.AT_CUSTOM_GPIOSARENABLE, isGpioSarEnable));
                 }
                 else
                 {

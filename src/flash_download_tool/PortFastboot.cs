@@ -45,7 +45,7 @@ namespace flash_download_tool
                 
                 try
                 {
-                    using (var baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, view))
+                    using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
                     {
                         // Try to find the uninstall entry
                         string uninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Sierra Wireless Inc EM8695";
@@ -85,8 +85,7 @@ namespace flash_download_tool
             if (!found)
             {
                 // This uses the process working directory, not the executable's folder.
-                string dir = Environment.CurrentDirectory;
-                lFastbootPath = Path.Combine(dir, "fastboot.exe");
+                lFastbootPath = Path.Combine(Environment.CurrentDirectory, "fastboot.exe");
                 
                 if (!File.Exists(lFastbootPath))
                 {

@@ -45,7 +45,7 @@ namespace flash_download_tool
             Utility.log(ConsOut.DEBUG, "PortMbim init()");
             if (m_MbnInterfaceManager == null)
             {
-                m_MbnInterfaceManager = new MbnApi.MbnInterfaceManager() as MbnApi.IMbnInterfaceManager;
+                m_MbnInterfaceManager = new MbnApi.MbnInterfaceManager();
             }
 
             return (int)ExitCode.OK;
@@ -302,7 +302,7 @@ namespace flash_download_tool
         {
             if (m_MbnDeviceServicesManager == null)
             {
-                m_MbnDeviceServicesManager = new MbnApi.MbnDeviceServicesManager() as MbnApi.IMbnDeviceServicesManager;
+                m_MbnDeviceServicesManager = new MbnApi.MbnDeviceServicesManager();
             }
 
             if (m_DeviceServicesEventsSink == null)
